@@ -65,7 +65,7 @@ namespace SaveScriptState
             FoundProject = true;
         }
 
-        public ScriptStateBase() { }
+        public ScriptStateBase() { projectDir = string.Empty; }
 
         protected string SelectProjectDir(string projectDir)
         {
