@@ -64,11 +64,6 @@ public class RestoreTests : IDisposable
         return events;
     }
 
-    static string[] Lines(string path)
-    {
-        return File.ReadAllLines(path);
-    }
-
     [Fact]
     public void ChoosesProjectFromRootOrFromInsideItsFolder()
     {
@@ -77,12 +72,12 @@ public class RestoreTests : IDisposable
         State(demo, "[a.script,Main]\nTitle=Root\n");
 
         Assert.Equal(new[] { "Start", "a.script", "End" }, Run(root));
-        Assert.Equal("Title=Root", Lines(a)[1]);
+        Assert.Equal("Title=Root", File.ReadAllLines(a)[1]);
 
         // Inside Projects\<name>, names starting with Projects are relative to the root.
         State(demo, "[" + Path.Combine("Projects", "Demo", "a.script") + ",Main]\nTitle=Inside\n");
         Run(demo);
-        Assert.Equal("Title=Inside", Lines(a)[1]);
+        Assert.Equal("Title=Inside", File.ReadAllLines(a)[1]);
 
         Directory.CreateDirectory(Path.Combine(temp, "empty"));
         Assert.Empty(Run(Path.Combine(temp, "empty")));
@@ -129,7 +124,7 @@ public class RestoreTests : IDisposable
             Assert.Equal(new[] { "Start", "a.script", "End" }, Run(root));
             Assert.Equal(new List<string> { "First", "Second" }, listed);
             Assert.Equal("2", Environment.GetEnvironmentVariable("API_TYPE"));
-            Assert.Equal("Title=New", Lines(a)[1]);
+            Assert.Equal("Title=New", File.ReadAllLines(a)[1]);
 
             listed = null;
             choose = false;
@@ -156,9 +151,9 @@ public class RestoreTests : IDisposable
 
         Run(demo);
 
-        Assert.Equal(new[] { "[Main]", "Title=New", "Case=abc", "[Variables]", "%X%=2" }, Lines(a));
+        Assert.Equal(new[] { "[Main]", "Title=New", "Case=abc", "[Variables]", "%X%=2" }, File.ReadAllLines(a));
         Assert.Equal(old, File.GetLastWriteTime(b));
-        Assert.Equal("Title=New", Lines(c)[1]);
+        Assert.Equal("Title=New", File.ReadAllLines(c)[1]);
     }
 
     [Fact]
@@ -199,7 +194,7 @@ public class RestoreTests : IDisposable
             "label=Kept,1,1,1,1,10,10",
             "other=1,1,3,1,1,10,10,False",
             "[Page1234]",
-            "check=C,1,3,1,1,10,10,True" }, Lines(a));
+            "check=C,1,3,1,1,10,10,True" }, File.ReadAllLines(a));
     }
 
     [Fact]
@@ -229,6 +224,6 @@ public class RestoreTests : IDisposable
 
         new Restorer().RestoreState(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(state))));
 
-        Assert.Equal("Title=New", Lines(path)[1]);
+        Assert.Equal("Title=New", File.ReadAllLines(path)[1]);
     }
 }
