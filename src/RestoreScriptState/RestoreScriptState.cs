@@ -574,7 +574,8 @@ namespace RestoreScriptState
                 }
                 else
                 {
-                    if (fileLines != null)
+                    // Lines of a section that the loaded script lacks are skipped.
+                    if (fileLines != null && sections.ContainsKey(section))
                     {
                         // The search starts from the section's header line in the loaded script.
                         // needsSave stays true once any element has changed.

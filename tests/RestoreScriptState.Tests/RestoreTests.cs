@@ -146,7 +146,7 @@ public class RestoreTests : IDisposable
         string c = Script(demo, "c.script", "[Main]\nTitle=Old\n");
         DateTime old = new DateTime(2000, 1, 1);
         File.SetLastWriteTime(b, old);
-        State(demo, "[a.script,Main]\nTitle=New\nCase=ABC\n[a.script,Variables]\n%X%=2\n" +
+        State(demo, "[a.script,Main]\nTitle=New\nCase=ABC\n[a.script,Variables]\n%X%=2\n[a.script,Gone]\nX=1\n" +
             "[b.script,Main]\nTitle=Same\n[missing.script,Main]\nTitle=New\n[c.script,Main]\nTitle=New\n");
 
         Run(demo);
