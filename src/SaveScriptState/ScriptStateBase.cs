@@ -71,17 +71,19 @@ namespace SaveScriptState
         {
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-            SelectProject sp = new SelectProject();
-            string dir = sp.FindProjects(projectDir);
-            if (!string.IsNullOrEmpty(dir))
+            using (SelectProject sp = new SelectProject())
             {
-                return dir;
+                string dir = sp.FindProjects(projectDir);
+                if (!string.IsNullOrEmpty(dir))
+                {
+                    return dir;
+                }
+                if (sp.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                {
+                    return sp.ProjectDir;
+                }
+                return string.Empty;
             }
-            if (sp.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-            {
-                return sp.ProjectDir;
-            }
-            return string.Empty;
         }
 
         protected virtual void OnStartProgress()
