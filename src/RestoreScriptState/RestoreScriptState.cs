@@ -456,15 +456,15 @@ namespace RestoreScriptState
                 string file = Path.Combine(searchDir, "script.project");
                 StringBuilder sb = new StringBuilder(255);
                 Win32.GetPrivateProfileString("Variables", @"%ProjectName%", "", sb, sb.Capacity, file);
-                string dataFile = Path.Combine(root, sb.ToString());
-                if (!Directory.Exists(dataFile))
+                string stateDir = Path.Combine(root, sb.ToString());
+                if (!Directory.Exists(stateDir))
                 {
-                    Directory.CreateDirectory(dataFile);
+                    Directory.CreateDirectory(stateDir);
                 }
 
                 OnStartProgress();
 
-                using (StreamReader sr = new StreamReader(Path.Combine(dataFile,"state.ini")))
+                using (StreamReader sr = new StreamReader(Path.Combine(stateDir,"state.ini")))
                 {
                     RestoreState(sr);
                 }
@@ -480,9 +480,9 @@ namespace RestoreScriptState
         /// Determine what the section type is.
         /// </summary>
         /// <param name="section">The section name to check for in lower case.</param>
-        /// <param name="interfaceElements">Set of elements that are in the interface section but are not a section by themselves.</param>
+        /// <param name="interfaceSections">Set of the sections that IniWrite lines in the script name as interface sections.</param>
         /// <returns>The section type. SECTION_TYPE.None if nothing maps to one of the cases.</returns>
-        private SECTION_TYPE FindSectionType(string section, HashSet<string> interfaceElements)
+        private SECTION_TYPE FindSectionType(string section, HashSet<string> interfaceSections)
         {
             SECTION_TYPE sectionType = SECTION_TYPE.None;
 
@@ -500,7 +500,7 @@ namespace RestoreScriptState
                     sectionType = SECTION_TYPE.Variables;
                     break;
                 default:
-                    if (interfaceElements.Contains(section))
+                    if (interfaceSections.Contains(section))
                     {
                         sectionType = SECTION_TYPE.Interface;
                     }
