@@ -67,13 +67,13 @@ namespace SaveScriptState
 
         public ScriptStateBase() { projectDir = string.Empty; }
 
-        protected string SelectProjectDir(string projectDir)
+        protected string SelectProjectDir(string projectsDir)
         {
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
             using (SelectProject sp = new SelectProject())
             {
-                string dir = sp.FindProjects(projectDir);
+                string dir = sp.FindProjects(projectsDir);
                 if (!string.IsNullOrEmpty(dir))
                 {
                     return dir;

@@ -54,7 +54,7 @@ namespace SaveScriptState
         /// <summary>
         /// Find the available projects and add them to the ListBox.
         /// </summary>
-        /// <param name="dir">The ProjectList directory</param>
+        /// <param name="dir">The Projects directory</param>
         /// <returns>
         /// The project directory if only one project was found. Empty string is returned
         /// if more than one project was found.
